@@ -179,12 +179,13 @@ namespace Brarira.Framework
                     // missing value therefore look the same after export or import.
                     if (value.ToString() == String.Empty)
                         return "NULL";
-                    returnValue = SQLString(DBString(value));
-                    // SQLString always wraps its result in single quotes and doubles any embedded
-                    // single quote. This strips those outer quotes and puts stringQuote around the
-                    // text instead. Only the surrounding quotes change: with a double quote,
-                    // O'Neil becomes "O''Neil", keeping the doubled single quote.
-                    return stringQuote + returnValue.Substring(1, returnValue.Length - 2) + stringQuote;
+                    returnValue = DBString(value);
+                    // In SQL, SQLString wraps the text in single quotes and doubles any embedded
+                    // single quote. With any other quote the text goes out as it is between
+                    // stringQuote: O'Neil becomes "O'Neil".
+                    if (stringQuote == "'")
+                        return SQLString(returnValue);
+                    return stringQuote + returnValue + stringQuote;
 
                 case "System.Date":
                 case "System.DateTime":
@@ -202,10 +203,12 @@ namespace Brarira.Framework
                 case "System.Float":
                 case "System.Single":
                 case "System.Money":
+                case "System.Decimal":
                     return SQLNumber(DBDouble(value));
 
                 case "System.Int16":
                 case "System.Int32":
+                case "System.Int64":
                 case "System.Guid":
                 case "System.Byte[]":
                     return value.ToString();
@@ -678,35 +681,33 @@ namespace Brarira.Framework
                                         }
                                         sb.Remove(sb.Length - 1, 1);	// Remove last comma
                                         strm.WriteLine(sb.ToString());
+                                        sb.Length = 0;
                                     }
                                     break;
                             }
 
 
-                            if (format == ExportFormat.Sql || !first)
+                            for (int i = 0; i < dbr.FieldCount; i++)
                             {
-                                for (int i = 0; i < dbr.FieldCount; i++)
+                                string fldName = dbr.GetName(i);
+                                if (fldName != "s_Generation" && fldName != "s_RowLineage" && !fldName.StartsWith("__sys"))
                                 {
-                                    string fldName = dbr.GetName(i);
-                                    if (fldName != "s_Generation" && fldName != "s_RowLineage" && !fldName.StartsWith("__sys"))
+                                    // In CSV, a null leaves an empty field between commas. In
+                                    // SQL, a null is written as the keyword NULL.
+                                    if (dbr[i] != DBNull.Value || format == ExportFormat.Sql)
                                     {
-                                        // In CSV, a null leaves an empty field between commas. In
-                                        // SQL, a null is written as the keyword NULL.
-                                        if (dbr[i] != DBNull.Value || format == ExportFormat.Sql)
-                                        {
-                                            val = SQLValue(dbr.GetFieldType(i).ToString(), dbr[i], quote);
-                                            sb.Append(val);
-                                        }
-                                        sb.Append(",");
+                                        val = SQLValue(dbr.GetFieldType(i).ToString(), dbr[i], quote);
+                                        sb.Append(val);
                                     }
+                                    sb.Append(",");
                                 }
-                                sb.Remove(sb.Length - 1, 1);	// Remove last comma
-                                if (format == ExportFormat.Sql)
-                                    sb.Append(")");
-                                strm.WriteLine(sb.ToString());
-                                if (format == ExportFormat.Sql)
-                                    strm.WriteLine("GO");
                             }
+                            sb.Remove(sb.Length - 1, 1);	// Remove last comma
+                            if (format == ExportFormat.Sql)
+                                sb.Append(")");
+                            strm.WriteLine(sb.ToString());
+                            if (format == ExportFormat.Sql)
+                                strm.WriteLine("GO");
                             first = false;
                         }
                         dbr.Close();
@@ -918,7 +919,7 @@ namespace Brarira.Framework
             while ((s = sr.ReadLine()) != null)
             {
                 // A line that is only GO, in any case and with any spaces around it, ends a batch.
-                // Other lines are joined with no separator between them.
+                // Other lines are joined with a line break between them.
                 if (s.Trim().ToUpper() == "GO")
                 {
                     try
@@ -934,7 +935,7 @@ namespace Brarira.Framework
                 }
                 else
                 {
-                    sql += s;
+                    sql += s + NewLine;
                 }
             }
             sr.Close();
