@@ -29,7 +29,7 @@ namespace System.Data.SqlServerCe
             sql = IdentityInsert.Replace(sql, "SELECT 0 WHERE 0");
             sql = IdentityColumn.Replace(sql, "INTEGER");
             sql = Identity.Replace(sql, "last_insert_rowid()");
-            return SchemaTables.Replace(sql, "(SELECT name AS TABLE_NAME, 'TABLE' AS TABLE_TYPE FROM sqlite_master WHERE type = 'table' AND name NOT LIKE 'sqlite%')");
+            return SchemaTables.Replace(sql, "(SELECT name AS TABLE_NAME, 'TABLE' AS TABLE_TYPE FROM sqlite_master WHERE type = 'table' AND name NOT LIKE 'sqlite\\_%' ESCAPE '\\')");
         }
 
         public override string CommandText
@@ -97,43 +97,32 @@ namespace System.Data.SqlServerCe
             return _sqlite.CreateParameter();
         }
 
-        public override int ExecuteNonQuery()
+        private T Run<T>(Func<T> execute)
         {
             try
             {
                 _sqlite.CommandText = Translate(_commandText);
-                return _sqlite.ExecuteNonQuery();
+                return execute();
             }
             catch (SqliteException e)
             {
                 throw SqlCeException.From(e);
             }
+        }
+
+        public override int ExecuteNonQuery()
+        {
+            return Run(_sqlite.ExecuteNonQuery);
         }
 
         public override object ExecuteScalar()
         {
-            try
-            {
-                _sqlite.CommandText = Translate(_commandText);
-                return _sqlite.ExecuteScalar();
-            }
-            catch (SqliteException e)
-            {
-                throw SqlCeException.From(e);
-            }
+            return Run(_sqlite.ExecuteScalar);
         }
 
         protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior)
         {
-            try
-            {
-                _sqlite.CommandText = Translate(_commandText);
-                return _sqlite.ExecuteReader(behavior);
-            }
-            catch (SqliteException e)
-            {
-                throw SqlCeException.From(e);
-            }
+            return Run(() => _sqlite.ExecuteReader(behavior));
         }
 
         protected override void Dispose(bool disposing)
