@@ -46,17 +46,22 @@ namespace Brarira.Framework
 
         /// <summary>
         /// Fields are split on commas. A double-quoted field loses its quotes and keeps the commas
-        /// inside them: "Smith, Ann" gives Smith, Ann.
+        /// inside them, and a doubled quote in it stands for one: "Smith, ""Ann""" gives Smith, "Ann".
         /// </summary>
         private static List<string> SplitFields(string line)
         {
             List<string> fields = new List<string>();
             StringBuilder field = new StringBuilder();
             bool quoted = false;
+            char previous = '\0';
             foreach (char c in line)
             {
                 if (c == '"')
+                {
+                    if (!quoted && previous == '"')
+                        field.Append(c);
                     quoted = !quoted;
+                }
                 else if (c == ',' && !quoted)
                 {
                     fields.Add(field.ToString());
@@ -64,6 +69,7 @@ namespace Brarira.Framework
                 }
                 else
                     field.Append(c);
+                previous = c;
             }
             fields.Add(field.ToString());
             return fields;

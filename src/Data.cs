@@ -164,7 +164,7 @@ namespace Brarira.Framework
         }
         /// <summary>
         /// Builds an SQL literal for a value of the named .NET type. stringQuote sets the quote
-        /// used around strings and, when it is not a single quote, around dates as well.
+        /// used around strings and Guids and, when it is not a single quote, around dates as well.
         /// </summary>
         private static string SQLValue(string typeName, object value, string stringQuote)
         {
@@ -175,17 +175,17 @@ namespace Brarira.Framework
             switch (typeName)
             {
                 case "System.String":
-                    // An empty string is written as NULL, the same as DBNull. An empty value and a
-                    // missing value therefore look the same after export or import.
+                    // An empty string is written as DBNull is: NULL in SQL, an empty field in CSV. An
+                    // empty value and a missing value therefore look the same after export or import.
                     if (value.ToString() == String.Empty)
-                        return "NULL";
+                        return stringQuote == "'" ? "NULL" : String.Empty;
                     returnValue = DBString(value);
                     // In SQL, SQLString wraps the text in single quotes and doubles any embedded
-                    // single quote. With any other quote the text goes out as it is between
-                    // stringQuote: O'Neil becomes "O'Neil".
+                    // single quote. With any other quote the text goes out between stringQuote with
+                    // only that quote doubled: O'Neil becomes "O'Neil", 12" becomes "12""".
                     if (stringQuote == "'")
                         return SQLString(returnValue);
-                    return stringQuote + returnValue + stringQuote;
+                    return stringQuote + returnValue.Replace(stringQuote, stringQuote + stringQuote) + stringQuote;
 
                 case "System.Date":
                 case "System.DateTime":
@@ -194,7 +194,7 @@ namespace Brarira.Framework
                     // quote, the date text is always written, even for MinValue.
                     if (stringQuote == "'")
                         return SQLDate(DBDate(value));
-                    return stringQuote + DBDate(value).ToString("yyyy-MM-dd HH:mm:ss") + stringQuote;
+                    return stringQuote + DBDate(value).ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) + stringQuote;
 
                 case "System.Boolean":
                     return SQLBoolean(DBBool(value));
@@ -206,12 +206,22 @@ namespace Brarira.Framework
                 case "System.Decimal":
                     return SQLNumber(DBDouble(value));
 
+                case "System.Byte":
+                case "System.SByte":
                 case "System.Int16":
+                case "System.UInt16":
                 case "System.Int32":
+                case "System.UInt32":
                 case "System.Int64":
-                case "System.Guid":
-                case "System.Byte[]":
+                case "System.UInt64":
                     return value.ToString();
+
+                case "System.Guid":
+                    return stringQuote + value.ToString() + stringQuote;
+
+                case "System.Byte[]":
+                    // Binary data is written as a hexadecimal constant: 0x01FF.
+                    return "0x" + BitConverter.ToString((byte[])value).Replace("-", String.Empty);
 
                 default:
                     // Any type not listed here returns its own type name as the literal text, not
@@ -251,7 +261,9 @@ namespace Brarira.Framework
             if (dataDate == DateTime.MinValue)
                 return "NULL";
 
-            return "'" + dataDate.ToString(@"yyyy-MM-dd HH:mm:ss") + "'";
+            // The invariant culture keeps the Gregorian year and the colons whatever the device
+            // culture is.
+            return "'" + dataDate.ToString(@"yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) + "'";
         }
 
         public static string SQLBoolean(bool dataBoolean)
@@ -389,8 +401,10 @@ namespace Brarira.Framework
         }
         public bool OpenDatabase()
         {
-            // Keeps trying until the connection opens, the user cancels the file choice, or a case
-            // returns directly. The password is kept when the user picks another file.
+            // A connection this object already holds is closed first. Keeps trying until the
+            // connection opens, the user cancels the file choice, or a case returns directly. The
+            // password is kept when the user picks another file.
+            CloseDatabase();
             while (true)
             {
                 try
@@ -619,9 +633,9 @@ namespace Brarira.Framework
 
                     // Export table to file
                     System.IO.FileStream st = new System.IO.FileStream(fileName, System.IO.FileMode.Create);
-                    // The file is written as ASCII with the schema included, so a later ReadXml in
+                    // The file is written as UTF-8 with the schema included, so a later ReadXml in
                     // Import can rebuild the column types.
-                    XmlTextWriter x = new XmlTextWriter(st, System.Text.Encoding.ASCII);
+                    XmlTextWriter x = new XmlTextWriter(st, System.Text.Encoding.UTF8);
                     x.Formatting = Formatting.Indented;
                     ds.WriteXml(x, XmlWriteMode.WriteSchema);
                     x.Close();
@@ -877,9 +891,8 @@ namespace Brarira.Framework
                     }
                 }
                 sbUpdate.Replace(",", "", sbUpdate.Length - 1, 1);
-                // The key value is quoted only when it is a string. Other types are written with
-                // ToString.
-                sbUpdate.Append(" WHERE " + SQLName(keyName) + " = " + (dr[keyName] is string ? SQLString((string)dr[keyName]) : dr[keyName].ToString()));
+                // The key value is written as the values above are.
+                sbUpdate.Append(" WHERE " + SQLName(keyName) + " = " + SQLValue(dt.Columns[keyName].DataType.ToString(), dr[keyName]));
                 try
                 {
                     ExecuteSQLNonQuery(sbUpdate.ToString());

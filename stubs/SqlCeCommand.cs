@@ -13,6 +13,7 @@ namespace System.Data.SqlServerCe
         private static readonly Regex IdentityColumn = new Regex(@"\bint\s+IDENTITY\s*\(\s*\d+\s*,\s*\d+\s*\)", RegexOptions.IgnoreCase);
         private static readonly Regex Identity = new Regex(@"@@IDENTITY\b", RegexOptions.IgnoreCase);
         private static readonly Regex SchemaTables = new Regex(@"\bINFORMATION_SCHEMA\.TABLES\b", RegexOptions.IgnoreCase);
+        private static readonly Regex BinaryOrText = new Regex(@"'(?:[^']|'')*'|\b0x([0-9A-Fa-f]*)\b");
 
         private readonly SqliteCommand _sqlite = new SqliteCommand();
         private SqlCeConnection _connection;
@@ -22,10 +23,12 @@ namespace System.Data.SqlServerCe
         /// SQLite takes explicit ids as they are, so IDENTITY_INSERT becomes a statement that does
         /// nothing. An int IDENTITY column becomes SQLite's INTEGER, which numbers itself as the
         /// primary key, and @@IDENTITY is SQLite's last inserted row id. INFORMATION_SCHEMA.TABLES
-        /// lists the user tables.
+        /// lists the user tables. A binary constant such as 0x01FF, outside text literals, becomes
+        /// SQLite's X'01FF'.
         /// </summary>
         private static string Translate(string sql)
         {
+            sql = BinaryOrText.Replace(sql, m => m.Groups[1].Success ? "X'" + m.Groups[1].Value + "'" : m.Value);
             sql = IdentityInsert.Replace(sql, "SELECT 0 WHERE 0");
             sql = IdentityColumn.Replace(sql, "INTEGER");
             sql = Identity.Replace(sql, "last_insert_rowid()");

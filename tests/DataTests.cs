@@ -191,11 +191,20 @@ namespace Brarira.Framework.Tests
         {
             Assert.True(_data.CreateDatabase(InFolder("Test.sdf")));
             _data.ExecuteSQLNonQuery("CREATE TABLE Orders (Id int PRIMARY KEY)");
-            _data.ExecuteSQLNonQuery("CREATE TABLE Customer (Id int IDENTITY(1,1) PRIMARY KEY, Name nvarchar(50), Joined datetime, Active bit, Rating float, Balance money)");
-            _data.ExecuteSQLNonQuery("INSERT INTO Customer VALUES (1, 'O''Neil', '2024-01-02 09:30:00', 1, 2.5, 12.34)");
-            _data.ExecuteSQLNonQuery("INSERT INTO Customer VALUES (2, 'Smith, Ann', NULL, 0, -1.25, 0)");
-            _data.ExecuteSQLNonQuery("INSERT INTO Customer VALUES (3, 'Lee', '2023-12-31 23:59:59', 1, 100, 99.99)");
+            _data.ExecuteSQLNonQuery("CREATE TABLE Customer (Id int IDENTITY(1,1) PRIMARY KEY, Name nvarchar(50), Joined datetime, Active bit, Rating float, Balance money, Stock tinyint, Visits bigint, Code uniqueidentifier)");
+            _data.ExecuteSQLNonQuery("INSERT INTO Customer VALUES (1, 'O''Neil', '2024-01-02 09:30:00', 1, 2.5, 12.34, 7, 9000000000, '1b4e28ba-2fa1-11d2-883f-0016d3cca427')");
+            _data.ExecuteSQLNonQuery("INSERT INTO Customer VALUES (2, 'Smith, Ann', NULL, 0, -1.25, 0, NULL, NULL, NULL)");
+            _data.ExecuteSQLNonQuery("INSERT INTO Customer VALUES (3, 'Zoë \"Jo\" Lee', '2023-12-31 23:59:59', 1, 100, 99.99, 0, -1, NULL)");
+            _data.ExecuteSQLNonQuery("INSERT INTO Customer (Id, Name) VALUES (4, '')");
+            // CSV carries text alone, so binary data goes through SQL and XML only.
+            if (format != ExportFormat.Csv)
+            {
+                _data.ExecuteSQLNonQuery("ALTER TABLE Customer ADD Photo varbinary(4)");
+                _data.ExecuteSQLNonQuery("UPDATE Customer SET Photo = 0x01FF WHERE Id = 1");
+            }
             DataTable before = _data.ExecuteSQLTable("SELECT * FROM Customer ORDER BY Id");
+            // An empty text is written as NULL, as a missing one is.
+            before.Rows[3]["Name"] = DBNull.Value;
             string fileName = InFolder("Customer." + format);
 
             using (new Dialogs("Export", ChooseTables(format, fileName), Dialogs.Message, Dialogs.Press("OK")))
@@ -231,10 +240,22 @@ namespace Brarira.Framework.Tests
             customers.Rows.Add(1, null);
             customers.Rows.Add(2, "Cy");
 
+            _data.ExecuteSQLNonQuery("CREATE TABLE Tag (Code uniqueidentifier PRIMARY KEY, Name nvarchar(50))");
+            DataTable tags = new DataTable("Tag");
+            tags.Columns.Add("Code", typeof(Guid));
+            tags.Columns.Add("Name", typeof(string));
+            Guid code = Guid.NewGuid();
+            tags.Rows.Add(code, "Old");
+            tags.Rows.Add(code, "New");
+
             using (new Dialogs(Dialogs.Message, Dialogs.Press("Yes")))
+            {
                 _data.ImportTable(customers);
+                _data.ImportTable(tags);
+            }
             Assert.Equal("Bob", _data.ExecuteSQLScalar("SELECT Name FROM Customer WHERE Id = 1"));
             Assert.Equal("Cy", _data.ExecuteSQLScalar("SELECT Name FROM Customer WHERE Id = 2"));
+            Assert.Equal("New", _data.ExecuteSQLScalar("SELECT Name FROM Tag"));
         }
 
         private static Action<Form> Replicate(string internetUrl, bool isNew)
@@ -280,7 +301,7 @@ namespace Brarira.Framework.Tests
         public void ValueHelpersWriteLiteralsAndMarkNulls()
         {
             CultureInfo culture = Thread.CurrentThread.CurrentCulture;
-            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("fi-FI");
             try
             {
                 Assert.Equal("3.5", Data.SQLNumber(3.5));
