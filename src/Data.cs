@@ -358,15 +358,15 @@ namespace Brarira.Framework
         /// Stores the name and password, which later calls such as OpenDatabase and CompactDatabase
         /// also use.
         /// </summary>
-        public bool CreateDatabase(string _databaseFileName, string _databasePassword)
+        public bool CreateDatabase(string databaseFileName, string databasePassword)
         {
-            this._databaseFileName = _databaseFileName;
-            this._databasePassword = _databasePassword;
+            _databaseFileName = databaseFileName;
+            _databasePassword = databasePassword;
             return CreateDatabase();
         }
-        public bool CreateDatabase(string _databaseFileName)
+        public bool CreateDatabase(string databaseFileName)
         {
-            this._databaseFileName = _databaseFileName;
+            _databaseFileName = databaseFileName;
             return CreateDatabase();
         }
         public bool CreateDatabase()
@@ -388,15 +388,15 @@ namespace Brarira.Framework
             engine.Dispose();
             return OpenDatabase();
         }
-        public bool OpenDatabase(string _databaseFileName, string _databasePassword)
+        public bool OpenDatabase(string databaseFileName, string databasePassword)
         {
-            this._databaseFileName = _databaseFileName;
-            this._databasePassword = _databasePassword;
+            _databaseFileName = databaseFileName;
+            _databasePassword = databasePassword;
             return OpenDatabase();
         }
-        public bool OpenDatabase(string _databaseFileName)
+        public bool OpenDatabase(string databaseFileName)
         {
-            this._databaseFileName = _databaseFileName;
+            _databaseFileName = databaseFileName;
             return OpenDatabase();
         }
         public bool OpenDatabase()
@@ -975,11 +975,11 @@ namespace Brarira.Framework
 
             // The suffix is added to the full file name. For example, data.sql gives
             // data.sqlErrors.txt.
-            string fleName = sqlFileName + "Errors.txt";
-            StreamWriter sw = File.CreateText(fleName);
+            string errorFileName = sqlFileName + "Errors.txt";
+            StreamWriter sw = File.CreateText(errorFileName);
             sw.Write(errors);
             sw.Close();
-            MessageBox.Show("SQL executed with errors.\nView " + fleName + " for details.", TITLE, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            MessageBox.Show("SQL executed with errors.\nView " + errorFileName + " for details.", TITLE, MessageBoxButtons.OK, MessageBoxIcon.Warning);
             return false;
         }
 
