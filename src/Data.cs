@@ -107,12 +107,11 @@ namespace Brarira.Framework
 
                 if (e is SqlCeException)
                 {
-                    int i;
                     SqlCeException sqlceex = e as SqlCeException;
                     errMsg += "Source: " + sqlceex.Source + NewLine;
                     errMsg += "NativeError: " + sqlceex.NativeError + NewLine;
                     errMsg += "HResult: " + sqlceex.HResult + NewLine;
-                    for (i = 0; i < sqlceex.Errors.Count; i++)
+                    for (int i = 0; i < sqlceex.Errors.Count; i++)
                     {
                         errMsg += NewLine + sqlceex.Errors[i];
                     }
@@ -658,7 +657,6 @@ namespace Brarira.Framework
                         first = true;
                         while (dbr.Read())
                         {
-                            string val;
                             StringBuilder sb = new StringBuilder();
 
                             switch (format)
@@ -710,8 +708,7 @@ namespace Brarira.Framework
                                     // SQL, a null is written as the keyword NULL.
                                     if (dbr[i] != DBNull.Value || format == ExportFormat.Sql)
                                     {
-                                        val = SQLValue(dbr.GetFieldType(i).ToString(), dbr[i], quote);
-                                        sb.Append(val);
+                                        sb.Append(SQLValue(dbr.GetFieldType(i).ToString(), dbr[i], quote));
                                     }
                                     sb.Append(",");
                                 }
@@ -1069,10 +1066,9 @@ namespace Brarira.Framework
         public DbDataReader ExecuteSPReader(string sp)
         {
             DbCommand command = SPCommand(sp);
-            DbDataReader ret;
             try
             {
-                ret = command.ExecuteReader();
+                return command.ExecuteReader();
             }
             catch (Exception e)
             {
@@ -1082,8 +1078,6 @@ namespace Brarira.Framework
             {
                 command.Dispose();
             }
-
-            return ret;
         }
 
         public DbDataReader ExecuteSPReader(DbCommand command)
@@ -1143,16 +1137,14 @@ namespace Brarira.Framework
             sqlCmd.CommandText = SQL;
             if (_transaction != null)
                 sqlCmd.Transaction = _transaction;
-            DbDataReader ret;
             try
             {
-                ret = sqlCmd.ExecuteReader();
+                return sqlCmd.ExecuteReader();
             }
             catch (Exception e)
             {
                 throw BuildError(e, sqlCmd);
             }
-            return ret;
         }
 
         public object ExecuteSQLScalar(string SQL)
