@@ -186,7 +186,6 @@ namespace Brarira.Framework
                         return SQLString(returnValue);
                     return stringQuote + returnValue.Replace(stringQuote, stringQuote + stringQuote) + stringQuote;
 
-                case "System.Date":
                 case "System.DateTime":
                     // With single quotes, the value goes through SQLDate, which turns
                     // DateTime.MinValue (DBDate's result for DBNull) into NULL. With any other
@@ -199,9 +198,7 @@ namespace Brarira.Framework
                     return SQLBoolean(DBBool(value));
 
                 case "System.Double":
-                case "System.Float":
                 case "System.Single":
-                case "System.Money":
                 case "System.Decimal":
                     return SQLNumber(DBDouble(value));
 
