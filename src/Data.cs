@@ -628,13 +628,13 @@ namespace Brarira.Framework
                     }
 
                     // Export table to file
-                    System.IO.FileStream st = new System.IO.FileStream(fileName, System.IO.FileMode.Create);
+                    System.IO.FileStream fileStream = new System.IO.FileStream(fileName, System.IO.FileMode.Create);
                     // The file is written as UTF-8 with the schema included, so a later ReadXml in
                     // Import can rebuild the column types.
-                    XmlTextWriter x = new XmlTextWriter(st, System.Text.Encoding.UTF8);
-                    x.Formatting = Formatting.Indented;
-                    ds.WriteXml(x, XmlWriteMode.WriteSchema);
-                    x.Close();
+                    XmlTextWriter xmlWriter = new XmlTextWriter(fileStream, System.Text.Encoding.UTF8);
+                    xmlWriter.Formatting = Formatting.Indented;
+                    ds.WriteXml(xmlWriter, XmlWriteMode.WriteSchema);
+                    xmlWriter.Close();
                     
                     break;
 
